@@ -19,7 +19,7 @@ namespace ТСДкакСканер
             string APP_SETTINGS_KEY_NAME = "key";
             string APP_SETTINGS_VALUE_NAME = "value";
 
-            string filenameOfConfig = Assembly.GetExecutingAssembly().GetName().CodeBase + ".config";
+            string filenameOfConfig = Assembly.GetExecutingAssembly().Location + ".config";
             
             // Проверить, существует ли файл конфигурации
             if (!File.Exists(filenameOfConfig))
