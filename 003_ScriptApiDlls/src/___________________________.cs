@@ -49,7 +49,7 @@ namespace ScriptApiDlls
         private static Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
         {
             // Returning null tells the runtime that this handler could not resolve the request.
-            return НайтиТип(args.Name)?.Assembly;
+            return НайтиТип(new AssemblyName(args.Name).Name)?.Assembly;
         }
 
         public static void ЗагрузитьСборку(string ИмяФайлаСборки)
@@ -107,27 +107,27 @@ namespace ScriptApiDlls
         public static object Вычислить(string Код, ScriptOptions опции, string ИмяФайла)
         {
             var код = @"string WebsiteUrl = ""http://localhost:54361"";
-            var configuration = Configuration.Default.WithDefaultLoader().WithCookies();
+            var configuration = Configuration.Default.WithDefaultLoader().WithDefaultCookies();
                 var context = BrowsingContext.New(configuration);
                 context.OpenAsync(WebsiteUrl).Wait();
                
                var elem=context.Active.QuerySelector<IHtmlAnchorElement>(""a.log-in"");
                if (elem==null) return context.Active.Body.InnerHtml;
-               elem.Navigate().Wait();
-                context.Active.QuerySelector<IHtmlFormElement>(""form"").Submit(new
+               elem.NavigateAsync().Wait();
+                context.Active.QuerySelector<IHtmlFormElement>(""form"").SubmitAsync(new
                 {
                     User = ""User"",
                     Password = ""secret""
                 }).Wait();
-            context.Active.QuerySelector<IHtmlAnchorElement>(""a.secret-link"").Navigate().Wait();
+            context.Active.QuerySelector<IHtmlAnchorElement>(""a.secret-link"").NavigateAsync().Wait();
 
             return context.Active.QuerySelector(""p"").Text();
             ";
 
             #region пробую 
-            var ref1 = @"c:\Program Files (x86)\1cv8\8.3.6.2299\bin\AngleSharp.dll";
+            var ref1 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AngleSharp.dll");
             var опц = Microsoft.CodeAnalysis.Scripting.ScriptOptions.Default.WithReferences(ref1)
-                .WithImports(new string[] { "System", "AngleSharp","AngleSharp.Dom.Html", "AngleSharp.Extensions" });
+                .WithImports(new string[] { "System", "AngleSharp","AngleSharp.Html.Dom", "AngleSharp.Dom" });
             #endregion пробую
 
             var result = CSharpScript.EvaluateAsync(код, опц).Result;
