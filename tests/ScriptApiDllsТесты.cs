@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using Microsoft.CodeAnalysis.Scripting;
+using ScriptApiDlls;
+using Xunit;
+
+public class ScriptApiDllsТесты
+{
+    static readonly string Папка = AppDomain.CurrentDomain.BaseDirectory;
+
+    [Fact]
+    public void ВычислитьВозвращаетЗначениеКода()
+    {
+        Assert.Equal(42, КлассДляВычесленияВыражений.Вычислить("var a = 6; a * 7", КлассДляВычесленияВыражений.Опции));
+    }
+
+    [Fact]
+    public void ЗагрузкаСкриптаИСсылкаНаСборкуНаходятсяЧерезОпции()
+    {
+        File.WriteAllText(Path.Combine(Папка, "Удвоение.csx"), "int Удвоить(int x) => x * 2;");
+        var код = "#load \"Удвоение.csx\"\n#r \"TCPConnectTo1C.dll\"\n"
+            + "Удвоить(21) + TCPConnectTo1C.ДляОбменаПоТСП.CurrentEncoder.CodePage";
+        Assert.Equal(1293, КлассДляВычесленияВыражений.Вычислить(код, КлассДляВычесленияВыражений.Опции));
+    }
+
+    [Fact]
+    public void ЗагрузитьСборкуДобавляетЕёВДомен()
+    {
+        Func<bool> загружена = () => AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "LoginSite");
+        Assert.False(загружена());
+        КлассДляВычесленияВыражений.ЗагрузитьСборку(Path.Combine(Папка, "LoginSite.exe"));
+        Assert.True(загружена());
+        КлассДляВычесленияВыражений.ЗагрузитьСборку(Path.Combine(Папка, "LoginSite.exe"));
+    }
+
+    [Fact]
+    public void ОшибкаКомпиляцииВыбрасывается()
+    {
+        Assert.ThrowsAny<CompilationErrorException>(() => КлассДляВычесленияВыражений.Вычислить("1 +", КлассДляВычесленияВыражений.Опции));
+    }
+
+    [Fact]
+    public void СкриптВходаНаСайтВозвращаетСекретнуюСтраницуПользователя()
+    {
+        using (var сайт = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Папка, "LoginSite.exe") + "\"") { UseShellExecute = false }))
+        {
+            try
+            {
+                for (int попытка = 0; ; попытка++)
+                {
+                    try { new TcpClient("localhost", 54361).Close(); break; }
+                    catch (SocketException) when (попытка < 50) { Thread.Sleep(200); }
+                }
+                var текст = (string)КлассДляВычесленияВыражений.Вычислить("", КлассДляВычесленияВыражений.Опции, "x");
+                Assert.Contains("User", текст);
+            }
+            finally
+            {
+                сайт.Kill();
+            }
+        }
+    }
+}

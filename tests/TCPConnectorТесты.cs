@@ -1,0 +1,113 @@
+extern alias Терминал;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using TCPConnectTo1C;
+using Xunit;
+
+public class TCPConnectorТесты
+{
+    static int СвободныйПорт()
+    {
+        var слушатель = new TcpListener(IPAddress.Loopback, 0);
+        слушатель.Start();
+        int порт = ((IPEndPoint)слушатель.LocalEndpoint).Port;
+        слушатель.Stop();
+        return порт;
+    }
+
+    static TCPConnector ОтвечающийСервер(int порт, BlockingCollection<СтруктураСообщения> принятые)
+    {
+        var сервер = new TCPConnector();
+        сервер.ПришлоСообщениеПоTCP += объект =>
+        {
+            var сообщение = (СтруктураСообщения)объект;
+            принятые.Add(сообщение);
+            if (сообщение.ЕстьОтвет)
+                сервер.Ответить(сообщение.Команда + ": " + сообщение.Данные);
+        };
+        сервер.ОткрытьАйПиПортСНомеромПорта(порт);
+        return сервер;
+    }
+
+    [Fact]
+    public void КлиентПолучаетОтветСервера_АКомандаБезОтветаТолькоДоходит()
+    {
+        int порт = СвободныйПорт();
+        var принятые = new BlockingCollection<СтруктураСообщения>();
+        var сервер = ОтвечающийСервер(порт, принятые);
+        try
+        {
+            var ответ = new TCPConnector().ОтправитьКоманду("127.0.0.1", порт, "Остаток", "Товар №1", true, true);
+            Assert.False(ответ.ОшибкаСоединения);
+            Assert.Equal("Остаток: Товар №1", ответ.Данные);
+
+            ответ = new TCPConnector().ОтправитьКоманду("127.0.0.1", порт, "Журнал", "без ответа", false, true);
+            Assert.False(ответ.ОшибкаСоединения);
+            Assert.Equal("", ответ.Данные);
+
+            СтруктураСообщения сообщение;
+            Assert.True(принятые.TryTake(out сообщение, 5000));
+            Assert.True(принятые.TryTake(out сообщение, 5000));
+            Assert.Equal("Журнал", сообщение.Команда);
+            Assert.Equal("без ответа", сообщение.Данные);
+            Assert.False(сообщение.ЕстьОтвет);
+        }
+        finally
+        {
+            сервер.Закрыть();
+        }
+    }
+
+    [Fact]
+    public void СтрокаТерминалаЧитаетсяБиблиотекой_СжатаяТолькоКогдаТакКороче()
+    {
+        var слушатель = new TcpListener(IPAddress.Loopback, 0);
+        слушатель.Start();
+        using (var клиент = new TcpClient("127.0.0.1", ((IPEndPoint)слушатель.LocalEndpoint).Port))
+        using (var принятый = слушатель.AcceptSocket())
+        using (var приём = new NetworkStream(принятый))
+        {
+            var отправка = клиент.GetStream();
+            var длинная = new StringBuilder().Insert(0, "Строка для сжатия; ", 200).ToString();
+            foreach (var (текст, сжата) in new[] { (длинная, true), ("4601234567890", false), ("", false) })
+            {
+                Терминал::TCPConnectTo1C.ДляОбменаПоТСП.WriteCompressedString(отправка, текст);
+                var признак = new byte[1];
+                принятый.Receive(признак, SocketFlags.Peek);
+                Assert.Equal(сжата, признак[0] == 1);
+                Assert.Equal(текст, ДляОбменаПоТСП.ReadCompressedString(приём));
+            }
+        }
+        слушатель.Stop();
+    }
+
+    [Fact]
+    public void ОтрицательнаяДлинаПишетсяВТрассировку_АСерверОтвечаетДальше()
+    {
+        var трассировка = Path.Combine(Path.GetDirectoryName(typeof(TCPConnector).Assembly.Location), "ТрассировкаОтладки");
+        File.Delete(трассировка);
+        int порт = СвободныйПорт();
+        var сервер = ОтвечающийСервер(порт, new BlockingCollection<СтруктураСообщения>());
+        try
+        {
+            using (var клиент = new TcpClient("127.0.0.1", порт))
+            {
+                var поток = клиент.GetStream();
+                ДляОбменаПоТСП.Write(поток, true);
+                ДляОбменаПоТСП.Write(поток, -5);
+            }
+
+            var ответ = new TCPConnector().ОтправитьКоманду("127.0.0.1", порт, "Остаток", "1", true, true);
+            Assert.Equal("Остаток: 1", ответ.Данные);
+        }
+        finally
+        {
+            сервер.Закрыть();
+        }
+        Assert.Contains("Недопустимый размер данных: -5", File.ReadAllText(трассировка, Encoding.GetEncoding(1251)));
+    }
+}
