@@ -12,10 +12,25 @@ public class ScriptApiDllsТесты
 {
     static readonly string Папка = AppDomain.CurrentDomain.BaseDirectory;
 
+    static void ВычислитьВДомене()
+    {
+        AppDomain.CurrentDomain.SetData("Результат", КлассДляВычесленияВыражений.Вычислить("var a = 6; a * 7", КлассДляВычесленияВыражений.Опции));
+    }
+
     [Fact]
     public void ВычислитьВозвращаетЗначениеКода()
     {
-        Assert.Equal(42, КлассДляВычесленияВыражений.Вычислить("var a = 6; a * 7", КлассДляВычесленияВыражений.Опции));
+        // В новом домене, как в процессе хоста: без обработчиков AssemblyResolve, что ставит xunit
+        var домен = AppDomain.CreateDomain("Хост", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            домен.DoCallBack(ВычислитьВДомене);
+            Assert.Equal(42, домен.GetData("Результат"));
+        }
+        finally
+        {
+            AppDomain.Unload(домен);
+        }
     }
 
     [Fact]
