@@ -4,9 +4,28 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using TCPConnectTo1C;
 using Xunit;
+
+static class Диалоги
+{
+    // MessageBox ждёт щелчка: таймер закрывает его из модального цикла того же потока
+    public static Timer Закрывать()
+    {
+        var таймер = new Timer { Interval = 100 };
+        таймер.Tick += (s, e) =>
+        {
+            foreach (var диалог in Application.OpenForms.Cast<Form>().Where(ф => ф.Modal).ToList())
+                диалог.Close();
+        };
+        таймер.Start();
+        return таймер;
+    }
+}
 
 public class TCPConnectorТесты
 {
@@ -41,11 +60,12 @@ public class TCPConnectorТесты
         var сервер = ОтвечающийСервер(порт, принятые);
         try
         {
-            var ответ = new TCPConnector().ОтправитьКоманду("127.0.0.1", порт, "Остаток", "Товар №1", true, true);
+            var клиент = new TCPConnector();
+            var ответ = клиент.ОтправитьКоманду("127.0.0.1", порт, "Остаток", "Товар №1", true, true);
             Assert.False(ответ.ОшибкаСоединения);
             Assert.Equal("Остаток: Товар №1", ответ.Данные);
 
-            ответ = new TCPConnector().ОтправитьКоманду("127.0.0.1", порт, "Журнал", "без ответа", false, true);
+            ответ = клиент.ОтправитьКоманду("127.0.0.1", порт, "Журнал", "без ответа", false, true);
             Assert.False(ответ.ОшибкаСоединения);
             Assert.Equal("", ответ.Данные);
 
@@ -55,11 +75,53 @@ public class TCPConnectorТесты
             Assert.Equal("Журнал", сообщение.Команда);
             Assert.Equal("без ответа", сообщение.Данные);
             Assert.False(сообщение.ЕстьОтвет);
+            // Порт не открывался: Закрыть только освобождает клиента
+            клиент.Закрыть();
+
+            // Сервер закрывает соединение, приняв команду
+            using (var соединение = new TcpClient("127.0.0.1", порт))
+            {
+                var поток = соединение.GetStream();
+                ДляОбменаПоТСП.ОтправитьКоманду(поток, "Журнал", "ещё", false);
+                поток.ReadTimeout = 5000;
+                Assert.Equal(0, поток.Read(new byte[1], 0, 1));
+            }
         }
         finally
         {
             сервер.Закрыть();
         }
+    }
+
+    [Fact]
+    public void ОбрывСоединенияДаётОшибку_АСледующийВызовСоединяетсяЗаново()
+    {
+        var слушатель = new TcpListener(IPAddress.Loopback, 0);
+        слушатель.Start();
+        var сервер = Task.Run(() =>
+        {
+            using (var первое = слушатель.AcceptSocket())
+            {
+                первое.Receive(new byte[1]);
+                первое.LingerState = new LingerOption(true, 0);
+            }
+            using (var второе = слушатель.AcceptSocket())
+            using (var поток = new NetworkStream(второе))
+                ДляОбменаПоТСП.WriteCompressedString(поток, "Ответ на " + ДляОбменаПоТСП.ПринятьКоманду(поток).Данные);
+        });
+        int порт = ((IPEndPoint)слушатель.LocalEndpoint).Port;
+        var клиент = new TCPConnector();
+        using (Диалоги.Закрывать())
+        {
+            // Соединение держится открытым между вызовами, пока не оборвётся
+            var ответ = клиент.ОтправитьКоманду("127.0.0.1", порт, "Остаток", "1", true, false);
+            Assert.True(ответ.ОшибкаСоединения);
+            ответ = клиент.ОтправитьКоманду("127.0.0.1", порт, "Остаток", "2", true, true);
+            Assert.False(ответ.ОшибкаСоединения);
+            Assert.Equal("Ответ на 2", ответ.Данные);
+        }
+        Assert.True(сервер.Wait(5000));
+        слушатель.Stop();
     }
 
     [Fact]

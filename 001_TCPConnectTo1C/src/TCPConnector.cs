@@ -273,7 +273,7 @@ namespace TCPConnectTo1C
             {
                 try
                 {
-                    FileStream myFile1 = new FileStream(AssemblyDirectory + "ТрассировкаОтладки", FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite); 
+                    FileStream myFile1 = new FileStream(AssemblyDirectory + "ТрассировкаОтладки", FileMode.Create, FileAccess.Write, FileShare.ReadWrite); 
                     StreamWriter myWriter = new StreamWriter(myFile1, System.Text.Encoding.GetEncoding(1251));
                     myTextListener = new TextWriterTraceListener(myWriter);
                     Trace.Listeners.Add(myTextListener);                    
@@ -328,7 +328,7 @@ namespace TCPConnectTo1C
         		Trace.Listeners.Remove(myTextListener);
         		myTextListener.Close();
         	}
-            Event.Close();
+            if (Event != null) Event.Close();
             if (sp != null) sp.Close();
         }
         bool ЭтоЗакрытие = false;
@@ -357,6 +357,11 @@ namespace TCPConnectTo1C
             {
                 ЗаписатьОшибку(DateTime.Now.ToString() + ex.ToString());
             }           
+            finally
+            {
+                networkStream.Close();
+                client.Close();
+            }
         }
 
         byte[] МассивБайтовИзСтрима(NetworkStream стрим, int размерМассива)
@@ -465,14 +470,14 @@ namespace TCPConnectTo1C
                         // Считывание ответа
                         if (ЕстьОтвет)Данные = ДляОбменаПоТСП.ReadCompressedString(networkStream);                   	
                     }
-                    catch (SocketException ex)
+                    catch (Exception ex) when (ex is SocketException || ex is IOException)
                     {
                        System.Windows.Forms.MessageBox.Show("Ошибка  отправки данных: " + ex.Message);
                        Данные = "Ошибка";
                         ОшибкаСоединения = true;
                     }
 
-                    if (ЗакрытьСоединение)
+                    if (ЗакрытьСоединение || ОшибкаСоединения)
                     {
                         // Закрытие сокета сервера
                         клиент.Close();
