@@ -113,7 +113,7 @@ namespace ТСДкакСканер
                         if (ЕстьОтвет)
                               ОтветСервера = ДляОбменаПоТСП.ReadCompressedString(strim);
                     }
-                    catch (SocketException Ошибка)
+                    catch (Exception Ошибка) when (Ошибка is SocketException || Ошибка is IOException)
                     {
                         MessageBox.Show("Ошибка  отправки данных: " + Ошибка.Message);
                         ОтветСервера = "Ошибка";

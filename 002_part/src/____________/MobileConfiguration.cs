@@ -42,7 +42,9 @@ namespace ТСДкакСканер
             {
                 foreach (XmlNode oneNode in node.ChildNodes)
                 {
-                    // Every child node needs both "key" and "value" attributes, otherwise this
+                    // Comments and other non-element nodes have no attributes and are skipped.
+                    if (oneNode.NodeType != XmlNodeType.Element) continue;
+                    // Every child element needs both "key" and "value" attributes, otherwise this
                     // throws; a repeated key is added again rather than replacing the earlier
                     // value.
                     Settings.Add(oneNode.Attributes[APP_SETTINGS_KEY_NAME].Value, oneNode.Attributes[APP_SETTINGS_VALUE_NAME].Value);
