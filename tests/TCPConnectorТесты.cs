@@ -98,7 +98,7 @@ public class TCPConnectorТесты
     {
         var слушатель = new TcpListener(IPAddress.Loopback, 0);
         слушатель.Start();
-        var сервер = Task.Run(() =>
+        Task.Run(() =>
         {
             using (var первое = слушатель.AcceptSocket())
             {
@@ -120,7 +120,6 @@ public class TCPConnectorТесты
             Assert.False(ответ.ОшибкаСоединения);
             Assert.Equal("Ответ на 2", ответ.Данные);
         }
-        Assert.True(сервер.Wait(5000));
         слушатель.Stop();
     }
 

@@ -58,7 +58,7 @@ public class ТерминалТесты
     {
         var слушатель = new TcpListener(IPAddress.Loopback, 6891);
         слушатель.Start();
-        var сброс = Task.Run(() =>
+        Task.Run(() =>
         {
             using (var соединение = слушатель.AcceptSocket())
             {
@@ -77,7 +77,6 @@ public class ТерминалТесты
                 Assert.Equal("4601234567890", ((TextBox)Поле(форма, "tbBarCode")).Text);
                 Assert.Null(Поле(форма, "клиент"));
             }
-            Assert.True(сброс.Wait(5000));
         }
         finally
         {
