@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Threading;
 using Microsoft.CodeAnalysis.Scripting;
 using ScriptApiDlls;
 using Xunit;
@@ -45,11 +42,11 @@ public class ScriptApiDllsТесты
     [Fact]
     public void ЗагрузитьСборкуДобавляетЕёВДомен()
     {
-        Func<bool> загружена = () => AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "LoginSite");
+        Func<bool> загружена = () => AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "Host1C");
         Assert.False(загружена());
-        КлассДляВычесленияВыражений.ЗагрузитьСборку(Path.Combine(Папка, "LoginSite.exe"));
+        КлассДляВычесленияВыражений.ЗагрузитьСборку(Path.Combine(Папка, "Host1C.exe"));
         Assert.True(загружена());
-        КлассДляВычесленияВыражений.ЗагрузитьСборку(Path.Combine(Папка, "LoginSite.exe"));
+        КлассДляВычесленияВыражений.ЗагрузитьСборку(Path.Combine(Папка, "Host1C.exe"));
     }
 
     [Fact]
@@ -59,24 +56,9 @@ public class ScriptApiDllsТесты
     }
 
     [Fact]
-    public void СкриптВходаНаСайтВозвращаетСекретнуюСтраницуПользователя()
+    public void ВычислитьСоСсылкойНаФайлСборки()
     {
-        using (var сайт = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Папка, "LoginSite.exe") + "\"") { UseShellExecute = false }))
-        {
-            try
-            {
-                for (int попытка = 0; ; попытка++)
-                {
-                    try { new TcpClient("localhost", 54361).Close(); break; }
-                    catch (SocketException) when (попытка < 50) { Thread.Sleep(200); }
-                }
-                var текст = (string)КлассДляВычесленияВыражений.Вычислить("", КлассДляВычесленияВыражений.Опции, "x");
-                Assert.Contains("User", текст);
-            }
-            finally
-            {
-                сайт.Kill();
-            }
-        }
+        Assert.Equal(1251, КлассДляВычесленияВыражений.Вычислить("TCPConnectTo1C.ДляОбменаПоТСП.CurrentEncoder.CodePage",
+            КлассДляВычесленияВыражений.Опции, "TCPConnectTo1C.dll"));
     }
 }

@@ -48,23 +48,27 @@ namespace ScriptApiDlls
 
         private static Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
         {
+            // The request names an assembly: an already loaded one of that simple name answers it.
             // Returning null tells the runtime that this handler could not resolve the request.
-            return НайтиТип(new AssemblyName(args.Name).Name)?.Assembly;
+            string имяСборки = new AssemblyName(args.Name).Name;
+            return Array.Find(AppDomain.CurrentDomain.GetAssemblies(), сборка => сборка.GetName().Name == имяСборки);
         }
 
         public static void ЗагрузитьСборку(string ИмяФайлаСборки)
         {
+            string имяСборки = AssemblyName.GetAssemblyName(ИмяФайлаСборки).FullName;
 
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
 
-                // This compares against the assembly display name, and a match skips the load so
-                // the same assembly is not loaded twice.
+                // This compares against the display name read from the file, and a match skips the
+                // load so the same assembly is not loaded twice.
                 if (String.Equals(assembly.FullName
-                    ,ИмяФайлаСборки,StringComparison.CurrentCultureIgnoreCase))return;
+                    ,имяСборки,StringComparison.CurrentCultureIgnoreCase))return;
                 
             }
-            // LoadFrom throws if the file cannot be found or loaded.
+            // GetAssemblyName above throws if the file cannot be found or read; LoadFrom throws if it
+            // cannot be loaded.
             Assembly.LoadFrom(ИмяФайлаСборки) ;
         }
         private void ЗагрузитьСборки(ScriptOptions опции)
@@ -106,31 +110,9 @@ namespace ScriptApiDlls
         }
         public static object Вычислить(string Код, ScriptOptions опции, string ИмяФайла)
         {
-            var код = @"string WebsiteUrl = ""http://localhost:54361"";
-            var configuration = Configuration.Default.WithDefaultLoader().WithDefaultCookies();
-                var context = BrowsingContext.New(configuration);
-                context.OpenAsync(WebsiteUrl).Wait();
-               
-               var elem=context.Active.QuerySelector<IHtmlAnchorElement>(""a.log-in"");
-               if (elem==null) return context.Active.Body.InnerHtml;
-               elem.NavigateAsync().Wait();
-                context.Active.QuerySelector<IHtmlFormElement>(""form"").SubmitAsync(new
-                {
-                    User = ""User"",
-                    Password = ""secret""
-                }).Wait();
-            context.Active.QuerySelector<IHtmlAnchorElement>(""a.secret-link"").NavigateAsync().Wait();
-
-            return context.Active.QuerySelector(""p"").Text();
-            ";
-
-            #region пробую 
-            var ref1 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AngleSharp.dll");
-            var опц = Microsoft.CodeAnalysis.Scripting.ScriptOptions.Default.WithReferences(ref1)
-                .WithImports(new string[] { "System", "AngleSharp","AngleSharp.Html.Dom", "AngleSharp.Dom" });
-            #endregion пробую
-
-            var result = CSharpScript.EvaluateAsync(код, опц).Result;
+            // ИмяФайла is the assembly file the code references; a relative name is found as #r
+            // finds it, through the options' resolver.
+            var result = CSharpScript.EvaluateAsync(Код, опции.AddReferences(ИмяФайла)).Result;
 
             return result;
         }
