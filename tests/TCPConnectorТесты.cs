@@ -2,9 +2,9 @@ extern alias Терминал;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -24,6 +24,19 @@ static class Диалоги
         };
         таймер.Start();
         return таймер;
+    }
+}
+
+static class Обрыв
+{
+    // Принимает соединение, ждёт начала команды и сбрасывает соединение
+    public static void ПринятьИСбросить(TcpListener слушатель)
+    {
+        using (var соединение = слушатель.AcceptSocket())
+        {
+            соединение.Receive(new byte[1]);
+            соединение.LingerState = new LingerOption(true, 0);
+        }
     }
 }
 
@@ -100,11 +113,7 @@ public class TCPConnectorТесты
         слушатель.Start();
         Task.Run(() =>
         {
-            using (var первое = слушатель.AcceptSocket())
-            {
-                первое.Receive(new byte[1]);
-                первое.LingerState = new LingerOption(true, 0);
-            }
+            Обрыв.ПринятьИСбросить(слушатель);
             using (var второе = слушатель.AcceptSocket())
             using (var поток = new NetworkStream(второе))
                 ДляОбменаПоТСП.WriteCompressedString(поток, "Ответ на " + ДляОбменаПоТСП.ПринятьКоманду(поток).Данные);

@@ -58,14 +58,7 @@ public class ТерминалТесты
     {
         var слушатель = new TcpListener(IPAddress.Loopback, 6891);
         слушатель.Start();
-        Task.Run(() =>
-        {
-            using (var соединение = слушатель.AcceptSocket())
-            {
-                соединение.Receive(new byte[1]);
-                соединение.LingerState = new LingerOption(true, 0);
-            }
-        });
+        Task.Run(() => Обрыв.ПринятьИСбросить(слушатель));
         try
         {
             using (var форма = new Form1())
