@@ -42,8 +42,7 @@ namespace ScriptApiDlls
         /// </summary>
         static КлассДляВычесленияВыражений()
         {
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            currentDomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
+            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
         }
 
         private static Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
@@ -83,8 +82,7 @@ namespace ScriptApiDlls
         {
             get
             {
-                var path = typeof(КлассДляВычесленияВыражений).Assembly.Location;
-                var directory = Path.GetDirectoryName(path);
+                var directory = Path.GetDirectoryName(typeof(КлассДляВычесленияВыражений).Assembly.Location);
                 // #r and #load look in the application base directory and also in the folder that
                 // holds this library.
                 var meta = ScriptMetadataResolver.Default
@@ -93,10 +91,9 @@ namespace ScriptApiDlls
                 var src = ScriptSourceResolver.Default.WithBaseDirectory(AppDomain.CurrentDomain.BaseDirectory)
                     .WithSearchPaths(directory);
 
-                var зопции = ScriptOptions.Default
+                return ScriptOptions.Default
                     .WithMetadataResolver(meta)
                     .WithSourceResolver(src);
-                return зопции;
             }
         }
         public static object Вычислить(string Код, ScriptOptions опции)
@@ -105,16 +102,13 @@ namespace ScriptApiDlls
 
             // Result blocks until the script finishes, and script errors come wrapped in an
             // AggregateException.
-            var result = CSharpScript.EvaluateAsync(Код, опции).Result;
-            return result;
+            return CSharpScript.EvaluateAsync(Код, опции).Result;
         }
         public static object Вычислить(string Код, ScriptOptions опции, string ИмяФайла)
         {
             // ИмяФайла is the assembly file the code references; a relative name is found as #r
             // finds it, through the options' resolver.
-            var result = CSharpScript.EvaluateAsync(Код, опции.AddReferences(ИмяФайла)).Result;
-
-            return result;
+            return CSharpScript.EvaluateAsync(Код, опции.AddReferences(ИмяФайла)).Result;
         }
     }
 }
