@@ -111,8 +111,7 @@ namespace TCPConnectTo1C
             if (РазмерСтроки == 0)
                 return "";
             byte[] Массив = МассивБайтовИзСтрима(стрим, РазмерСтроки);
-            string _return = CurrentEncoder.GetString(Массив, 0, Массив.Length);
-            return _return;
+            return CurrentEncoder.GetString(Массив, 0, Массив.Length);
         }
        
         static public void Write(NetworkStream стрим,string Value)
@@ -147,10 +146,7 @@ namespace TCPConnectTo1C
                 int РазмерСжатойСтроки = BitConverter.ToInt32(МассивБайтовИзСтрима(стрим, 4), 0);
                 byte[] Массив = МассивБайтовИзСтрима(стрим, РазмерСжатойСтроки);
                 Массив = РасжатьДанные(Массив);
-                string Строка = CurrentEncoder.GetString(Массив, 0, Массив.Length);
-
-
-                return Строка;
+                return CurrentEncoder.GetString(Массив, 0, Массив.Length);
             }
         }
 

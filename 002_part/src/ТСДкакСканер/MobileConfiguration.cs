@@ -15,7 +15,7 @@ namespace ТСДкакСканер
         /// </summary>
         static MobileConfiguration()
         {
-            string ERROR_MESSAGE = "Application configuration file '{0}' not found."; ;
+            string ERROR_MESSAGE = "Application configuration file '{0}' not found.";
             string APP_SETTINGS_KEY_NAME = "key";
             string APP_SETTINGS_VALUE_NAME = "value";
 
