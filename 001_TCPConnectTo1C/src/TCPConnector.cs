@@ -222,10 +222,10 @@ namespace TCPConnectTo1C
         {
             bool ЕстьОтвет = ReadBool(strim);
             string команда = ReadString(strim);
-            string данныеключеванные = ReadCompressedString(strim);
+            string данныеДляКоманды = ReadCompressedString(strim);
 
 
-            return new СтруктураСообщения(команда, данныеключеванные, ЕстьОтвет);
+            return new СтруктураСообщения(команда, данныеДляКоманды, ЕстьОтвет);
         }
         #endregion
 	}
@@ -274,7 +274,7 @@ namespace TCPConnectTo1C
                 try
                 {
                     FileStream myFile1 = new FileStream(AssemblyDirectory + "ТрассировкаОтладки", FileMode.Create, FileAccess.Write, FileShare.ReadWrite); 
-                    StreamWriter myWriter = new StreamWriter(myFile1, System.Text.Encoding.GetEncoding(1251));
+                    StreamWriter myWriter = new StreamWriter(myFile1, ДляОбменаПоТСП.CurrentEncoder);
                     myTextListener = new TextWriterTraceListener(myWriter);
                     Trace.Listeners.Add(myTextListener);                    
                 }
@@ -492,8 +492,7 @@ namespace TCPConnectTo1C
                 ОшибкаСоединения = true;
             }
             
-            var СтруктураОтвета = new ДанныеОтветаПоTCP(Данные, ОшибкаСоединения);
-            return СтруктураОтвета;
+            return new ДанныеОтветаПоTCP(Данные, ОшибкаСоединения);
         }
     }
 }
